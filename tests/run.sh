@@ -18,6 +18,8 @@ fresh() {  # a new working folder, and no data folder left from before
 }
 summary() {  # start without -Silent; the box's text goes to $text, the exit code to $rc
     timeout 60 mono "$exe" & local pid=$! win=""
+    # Mono mangles the em dash in WM_NAME, which search matches: find the end, then compare the
+    # whole title as getwindowname reads it.
     for _ in $(seq 60); do
         win=$(xdotool search --name 'Desinstallation$' 2>/dev/null | head -n 1)
         [ -n "$win" ] && break
