@@ -93,9 +93,13 @@ internal static class Program
                 psi.UseShellExecute = false;
                 Process p = Process.Start(psi);
                 // The wait is capped at 120000 ms, which is 2 minutes. After that, cleanup
-                // continues even if the uninstaller is still running.
-                if (p != null) p.WaitForExit(120000);
-                report.AppendLine("  Inno : OK");
+                // continues even if the uninstaller is still running, and the summary says so.
+                if (p != null && !p.WaitForExit(120000))
+                    report.AppendLine("  Inno : echec (toujours en cours apres 2 min)");
+                else if (p != null && p.ExitCode != 0)
+                    report.AppendLine("  Inno : echec (code " + p.ExitCode + ")");
+                else
+                    report.AppendLine("  Inno : OK");
             }
             catch (Exception ex)
             {

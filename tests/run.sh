@@ -81,6 +81,13 @@ check "inno failure: reported" has "Inno : echec ("
 check "inno failure: exit 0" test "$rc" = 0
 check "inno failure: still removed" gone "$bundle" "$data"
 
+# Inno failure code: an uninstaller that exits with one is reported, not OK
+fresh
+mkdir -p "$data/uninstall" && printf '#!/bin/sh\nexit 3\n' > "$data/uninstall/unins000.exe"
+chmod +x "$data/uninstall/unins000.exe"
+summary
+check "inno failure code: reported" has "Inno : echec (code 3)"
+
 rm -rf "/usr/share/Brarovia Labs"
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
